@@ -30,6 +30,7 @@ using Brimerel.Chromeleon.Sdk.Interfaces.RawData;
 using Brimerel.Chromeleon.Sdk.Interfaces.Types;
 using Brimerel.Chromeleon.Sii;
 using Brimerel.Chromeleon.Sii.Interfaces;
+using AuditLevel = Brimerel.Chromeleon.Sdk.Interfaces.Instruments.Common.AuditLevel;
 
 using BrimerelFisher.Agent.VIExtDataContract;
 
@@ -40,6 +41,7 @@ using BrimerelFisher.CommonCore.RawFileWriter;
 
 using Brimerel.SiiXcalibur.Common;
 using Brimerel.SiiXcalibur.InstrumentControl.Services;
+using Brimerel.SiiXcalibur.InstrumentControl.VIExtension;
 using Brimerel.SiiXcalibur.Win32;
 
 // ReSharper disable once CheckNamespace
@@ -515,7 +517,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 rep.GetAppenders();
             }
             var logFileInfo = new FileInfo(configFilePath);
-            foreach (var logIssue in XmlConfigurator.Configure(rep, logFileInfo))
+            foreach (log4net.Util.LogLog logIssue in XmlConfigurator.Configure(rep, logFileInfo))
             {
                 WriteEventLogEntry(string.Format(Brimerel.SiiXcalibur.InstrumentControl.Properties.Resources.LogConfigurationErrorFormat, logIssue.Message, Process.GetCurrentProcess().ProcessName, Process.GetCurrentProcess().Id), EventLogEntryType.Error);
             }
@@ -754,7 +756,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                             // from that device instead of the listed one.
                             var nm = !string.IsNullOrEmpty(param.SubModuleName) ? param.SubModuleName : devName;
 
-                            if (param.SdkType == ModuleParmameters.SdkType.String)
+                            if (param.SdkType == ModuleParmameters.CmSdkType.StringType)
                             {
                                 IStringValue strVal;
                                 containsModuleType = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(nm, param.GenericName, out strVal);
@@ -3266,7 +3268,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 ValueUnitPair injectVolume = null;
                 // The injection volume is passed only in Immediate mode and only for volumes of 0
                 // or more. A negative volume, as used by startup, lets the method decide.
-                if (m_StartMode == StartMode.Immediate && volume >= 0)
+                if (m_StartMode == StartMode.StartDevice && volume >= 0)
                 {
                     ITypeNumeric injectVolumeType = SiiInstrument.SdkInstrument.GetInjectVolumeType();
                     if (injectVolumeType != null)

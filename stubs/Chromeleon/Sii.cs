@@ -1,0 +1,146 @@
+// Stand-in for the instrument service host's SII (Brimerel.Chromeleon.Sii): the entry point, the sign-in
+// scope (records what it is given) and the connection to the one instrument system of InstrumentSystem.xml.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security;
+using System.Xml.Linq;
+
+using Brimerel.Chromeleon.Sdk.Interfaces;
+using Brimerel.Chromeleon.Sdk.Interfaces.Instruments;
+using Brimerel.Chromeleon.Sdk.Interfaces.Instruments.Common;
+using Brimerel.Chromeleon.Sii.Interfaces;
+
+namespace Brimerel.Chromeleon.Sii
+{
+    /// <summary>
+    /// Entry point of the SII.
+    /// </summary>
+    public static class SiiCtrl
+    {
+        /// <summary>Name of the instrument system data file beside the SII assembly.</summary>
+        public const string InstrumentSystemFileName = "InstrumentSystem.xml";
+
+        private static readonly SdkScopeManager s_ScopeManager = new SdkScopeManager();
+
+        /// <summary>The sign-in scope of this process.</summary>
+        public static ISdkScopeManager GetSdkScopeManager()
+        {
+            return s_ScopeManager;
+        }
+
+        /// <summary>Connects to the instrument system of this URI; null when there is none.</summary>
+        public static ISiiInstrument GetInstrument(string uri)
+        {
+            string file = Path.Combine(Path.GetDirectoryName(typeof(SiiCtrl).Assembly.Location), InstrumentSystemFileName);
+            var definition = XDocument.Load(file).Root;
+            if (uri == null || !string.Equals(Normalize((string)definition.Attribute("uri")), Normalize(uri), StringComparison.OrdinalIgnoreCase))
+            {
+                return null;
+            }
+            return new SiiInstrumentConnection(definition, () => s_ScopeManager.UserName);
+        }
+
+        private static string Normalize(string uri)
+        {
+            return (uri ?? string.Empty).Trim().TrimEnd('/');
+        }
+    }
+
+    /// <summary>
+    /// The sign-in scope: records the credentials, token and clients it is given.
+    /// </summary>
+    public class SdkScopeManager : ISdkScopeManager
+    {
+        private readonly List<object> m_References = new List<object>();
+
+        /// <inheritdoc/>
+        public bool CredentialsSet => UserName != null;
+
+        /// <summary>The user name given with the credentials.</summary>
+        public string UserName { get; private set; }
+
+        /// <summary>A read-only copy of the password given with the credentials.</summary>
+        public SecureString Password { get; private set; }
+
+        /// <summary>The application token given.</summary>
+        public string ApplicationToken { get; private set; }
+
+        /// <summary>Number of clients registered.</summary>
+        public int ReferenceCount
+        {
+            get
+            {
+                lock (m_References)
+                {
+                    return m_References.Count;
+                }
+            }
+        }
+
+        /// <inheritdoc/>
+        public void SetLogonCredentials(string userName, SecureString password)
+        {
+            UserName = userName;
+            Password = password?.Copy();
+            Password?.MakeReadOnly();
+        }
+
+        /// <inheritdoc/>
+        public void SetSiiApplicationToken(string token)
+        {
+            ApplicationToken = token;
+        }
+
+        /// <inheritdoc/>
+        public void AddReference(object client)
+        {
+            lock (m_References)
+            {
+                m_References.Add(client);
+            }
+        }
+
+        /// <inheritdoc/>
+        public void RemoveReference(object client)
+        {
+            lock (m_References)
+            {
+                m_References.Remove(client);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A connection to the instrument system.
+    /// </summary>
+    public class SiiInstrumentConnection : ISiiInstrument
+    {
+        internal SiiInstrumentConnection(XElement definition, Func<string> userName)
+        {
+            SdkInstrument = new SdkInstrument(definition, userName);
+            InjectionControl = new SiiInjectionControl(SdkInstrument, (string)definition.Attribute("uri"));
+            SupportsSmartX = (bool?)definition.Attribute("supportsSmartX") ?? false;
+            SdkInstrument.AuditTrailMessagesWritten += messages => AuditTrailMessagesReceived?.Invoke(messages);
+        }
+
+        /// <inheritdoc/>
+        public event Action<IEnumerable<IAuditTrailMessage>> AuditTrailMessagesReceived;
+
+        /// <inheritdoc/>
+        public SdkInstrument SdkInstrument { get; }
+
+        /// <inheritdoc/>
+        public SiiInjectionControl InjectionControl { get; }
+
+        /// <inheritdoc/>
+        public bool SupportsSmartX { get; }
+
+        /// <summary>Stops what runs and closes the connection.</summary>
+        public void Dispose()
+        {
+            InjectionControl.Close();
+            SdkInstrument.Dispatcher.Dispose();
+        }
+    }
+}
