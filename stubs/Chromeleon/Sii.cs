@@ -22,6 +22,8 @@ namespace Brimerel.Chromeleon.Sii
         public const string InstrumentSystemFileName = "InstrumentSystem.xml";
 
         private static readonly SdkScopeManager s_ScopeManager = new SdkScopeManager();
+        private static readonly object s_SyncObject = new object();
+        private static InstrumentSystem s_System;
 
         /// <summary>The sign-in scope of this process.</summary>
         public static ISdkScopeManager GetSdkScopeManager()
@@ -38,7 +40,35 @@ namespace Brimerel.Chromeleon.Sii
             {
                 return null;
             }
-            return new SiiInstrumentConnection(definition, () => s_ScopeManager.UserName);
+            lock (s_SyncObject)
+            {
+                // Every client connects to the same running instrument system; it starts with the first
+                // connection and stops (and starts afresh from the data file) when the last one closes.
+                if (s_System == null)
+                {
+                    s_System = new InstrumentSystem(definition, () => s_ScopeManager.UserName);
+                }
+                s_System.Connections++;
+                return new SiiInstrumentConnection(s_System);
+            }
+        }
+
+        /// <summary>Releases a connection; the last one stops the instrument system.</summary>
+        internal static void Release(InstrumentSystem system)
+        {
+            lock (s_SyncObject)
+            {
+                if (--system.Connections > 0)
+                {
+                    return;
+                }
+                if (s_System == system)
+                {
+                    s_System = null;
+                }
+            }
+            system.InjectionControl.Close();
+            system.SdkInstrument.Dispatcher.Dispose();
         }
 
         private static string Normalize(string uri)
@@ -112,16 +142,45 @@ namespace Brimerel.Chromeleon.Sii
     }
 
     /// <summary>
-    /// A connection to the instrument system.
+    /// The running instrument system that the connections share.
     /// </summary>
-    public class SiiInstrumentConnection : ISiiInstrument
+    internal class InstrumentSystem
     {
-        internal SiiInstrumentConnection(XElement definition, Func<string> userName)
+        internal InstrumentSystem(XElement definition, Func<string> userName)
         {
             SdkInstrument = new SdkInstrument(definition, userName);
             InjectionControl = new SiiInjectionControl(SdkInstrument, (string)definition.Attribute("uri"));
             SupportsSmartX = (bool?)definition.Attribute("supportsSmartX") ?? false;
-            SdkInstrument.AuditTrailMessagesWritten += messages => AuditTrailMessagesReceived?.Invoke(messages);
+        }
+
+        /// <summary>The SDK view of the instrument.</summary>
+        public SdkInstrument SdkInstrument { get; }
+
+        /// <summary>The instrument's injection control.</summary>
+        public SiiInjectionControl InjectionControl { get; }
+
+        /// <summary>True when smart startup, standby and shutdown are supported.</summary>
+        public bool SupportsSmartX { get; }
+
+        /// <summary>Number of open connections.</summary>
+        public int Connections { get; set; }
+    }
+
+    /// <summary>
+    /// A connection to the instrument system.
+    /// </summary>
+    public class SiiInstrumentConnection : ISiiInstrument
+    {
+        private readonly InstrumentSystem m_System;
+        private bool m_Disposed;
+
+        internal SiiInstrumentConnection(InstrumentSystem system)
+        {
+            m_System = system;
+            SdkInstrument = system.SdkInstrument;
+            InjectionControl = system.InjectionControl;
+            SupportsSmartX = system.SupportsSmartX;
+            SdkInstrument.AuditTrailMessagesWritten += OnAuditTrailMessagesWritten;
         }
 
         /// <inheritdoc/>
@@ -136,11 +195,21 @@ namespace Brimerel.Chromeleon.Sii
         /// <inheritdoc/>
         public bool SupportsSmartX { get; }
 
-        /// <summary>Stops what runs and closes the connection.</summary>
+        /// <summary>Closes the connection; closing the last one stops what runs.</summary>
         public void Dispose()
         {
-            InjectionControl.Close();
-            SdkInstrument.Dispatcher.Dispose();
+            if (m_Disposed)
+            {
+                return;
+            }
+            m_Disposed = true;
+            SdkInstrument.AuditTrailMessagesWritten -= OnAuditTrailMessagesWritten;
+            SiiCtrl.Release(m_System);
+        }
+
+        private void OnAuditTrailMessagesWritten(IEnumerable<IAuditTrailMessage> messages)
+        {
+            AuditTrailMessagesReceived?.Invoke(messages);
         }
     }
 }

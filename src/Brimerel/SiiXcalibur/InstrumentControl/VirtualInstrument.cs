@@ -2095,6 +2095,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             }
 
             m_ViExtensionAgent.SendCurrentCardRequest();
+            GetAcquistionTime(FixMethodFileNameExtension(methodFileName));
             m_PreviousSequenceFileName = sequenceFileName;
 
             m_CurrentSampleRow = sampleRow;
