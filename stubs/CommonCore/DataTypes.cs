@@ -107,6 +107,9 @@ namespace BrimerelFisher.CommonCore.Data.Business
     /// <summary>
     /// Index entry of one analog scan.
     /// </summary>
+    /// <summary>
+    /// Index entry of one analog scan.
+    /// </summary>
     public class AnalogScanIndex
     {
         /// <summary>Total ion current (sum of the scan's values).</summary>
