@@ -677,6 +677,17 @@ namespace Brimerel.SiiXcalibur.InstrumentControl.Tests
             Assert.Throws<ArgumentException>(() => MivotorCurveInterpolation.Interpolate(5, 0, 10, 5, double.NaN, 60));
         }
 
+        [Fact]
+        public void ExecuteCommandRequest_KeepsItsParametersThroughTheBusSerializer()
+        {
+            var request = new ExecuteCommandRequest { CommandId = "PumpModule.Purge" };
+            request.Parameters.Add("Duration", new PropertyValue<double> { Value = 2.5 });
+
+            var received = VIExtDataContractSerializer.FromXml<ExecuteCommandRequest>(VIExtDataContractSerializer.ToXml(request));
+
+            Assert.Equal(2.5, ((PropertyValue<double>)received.Parameters["Duration"]).Value);
+        }
+
         private const string GradientXml =
             "<Method>" +
             "<STAGE><NAME>Equilibration</NAME><TIMESTEP><TIME>0</TIME>" +

@@ -77,10 +77,7 @@ namespace TNGVIExtDataContracts
         [DataMember]
         public string? CommandId { get; set; }
 
-        /// <summary>
-        /// Parameters has no DataMember mark, so it is not serialized and arrives empty after
-        /// deserialization.
-        /// </summary>
+        [DataMember]
         public IDictionary<string, PropertyValue> Parameters { get; set; }
     }
 
