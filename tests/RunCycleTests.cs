@@ -81,6 +81,14 @@ namespace Brimerel.SiiXcalibur.InstrumentControl.Tests
                 var message = Assert.Single(driver.GetNextAuditMessages(), item => item.DisplayMessageBox);
                 Assert.StartsWith(Resources.ReadyCheckFailHeader, message.Message);
                 Assert.Contains("The value 50 µl of Neo.SamplerModule.Volume is out of range 0.01 to 25.", message.Message);
+
+                // Started again at row 1, the sequence's injections begin there; row 0 is not
+                // among them, so preparing it is an error.
+                Assert.True(driver.PrepareForRun(RawFile("prepare1.raw"), method, sequence, 1, StartMode.StartDevice, "R:A2", 1, RunFlags.None));
+                Assert.Equal(new[] { 1 }, Injections(driver).Injections.Select(item => (int)item.Tag));
+                Driver.PollUntil(driver, VirInstStatus.PreparingForRun);
+                Assert.True(driver.PrepareForRun(raw, method, sequence, 0, StartMode.StartDevice, "R:A1", 1, RunFlags.None));
+                Driver.PollUntil(driver, VirInstStatus.Error);
             }
         }
 
@@ -185,6 +193,8 @@ namespace Brimerel.SiiXcalibur.InstrumentControl.Tests
                 }
                 finally
                 {
+                    driver.Dispose();
+                    // A second Dispose does nothing.
                     driver.Dispose();
                 }
 

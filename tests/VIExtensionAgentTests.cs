@@ -673,6 +673,9 @@ namespace Brimerel.SiiXcalibur.InstrumentControl.Tests
                 Assert.Equal(60, MivotorCurveInterpolation.Interpolate(curve, 0, 10, 10, 20, 60).Value, 6);
             }
 
+            // Curve 0 has no constant in the table, so it gives no value rather than an overshoot.
+            Assert.Null(MivotorCurveInterpolation.Interpolate(0, 0, 10, 5, 20, 60));
+
             Assert.Throws<ArgumentException>(() => MivotorCurveInterpolation.Interpolate(5, 10, 0, 5, 20, 60));
             Assert.Throws<ArgumentException>(() => MivotorCurveInterpolation.Interpolate(5, 0, 10, 5, double.NaN, 60));
         }

@@ -31,13 +31,21 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
         public MethodReader(string method)
         {
-            // Each later step needs the previous one; a failure part way leaves the earlier
-            // objects undisposed since the constructor does not clean up.
-            m_OleStorage = new OLEStorage(method, StgMode.StgmRead);
-            m_SiiXcaliburStorage = m_OleStorage.OpenStorage( "SiiXcalibur", StgMode.StgmRead );
-            m_Stream = new OLEStream(m_SiiXcaliburStorage, "Data", StgMode.StgmRead );
-            m_TextReader = new StreamReader( m_Stream );
-            XmlReader = XmlReader.Create( m_TextReader );
+            // Each later step needs the previous one; a failure part way disposes the earlier
+            // objects, so the file is not left open.
+            try
+            {
+                m_OleStorage = new OLEStorage(method, StgMode.StgmRead);
+                m_SiiXcaliburStorage = m_OleStorage.OpenStorage( "SiiXcalibur", StgMode.StgmRead );
+                m_Stream = new OLEStream(m_SiiXcaliburStorage, "Data", StgMode.StgmRead );
+                m_TextReader = new StreamReader( m_Stream );
+                XmlReader = XmlReader.Create( m_TextReader );
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         #endregion

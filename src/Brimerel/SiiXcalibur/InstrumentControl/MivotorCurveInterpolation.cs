@@ -12,8 +12,8 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         /// </summary>
         public static readonly double DefaultCurve = 5;
         /// <summary>
-        /// Indexed by curve number 0 to 9; entries 0 and 5 are never read, since 5 is handled as
-        /// linear before lookup.
+        /// Indexed by curve number 0 to 9; entries 0 and 5 hold no constant (-1). Curve 5 is
+        /// handled as linear before lookup, and curve 0 gives no value.
         /// </summary>
         private static readonly double[] s_Constants = { -1, 0, 0.25, 0.50, 0.75, -1, 0.75, 0.50, 0.25, 0 };
         /// <summary>
@@ -68,6 +68,10 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 }
 
                 var K = GetConstant(curveInt);
+                if (K < 0)
+                {
+                    return null;
+                }
 
                 // Curves below 5 rise fast at first; K is the share of the change that stays
                 // linear, e.g. curve 2 gives 0.25.

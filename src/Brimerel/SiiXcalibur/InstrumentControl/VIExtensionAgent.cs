@@ -63,10 +63,11 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         private TNGVIExtDataContracts.GHLCReadyForCardEjectRequest m_ReadyForCardEjectRequest;
         private TNGVIExtDataContracts.GHLCEquilibrateRequest m_EquilibrateRequest;
         /// <summary>
-        /// Fires on a thread-pool thread, which can run alongside message callbacks; the shared
-        /// fields are not locked.
+        /// Fires on a thread-pool thread, which can run alongside message callbacks; of the shared
+        /// fields, only the stabilization polling ones are locked, by m_PollingSyncObject.
         /// </summary>
         private readonly Timer m_ValueUpdate = new Timer();
+        private readonly object m_PollingSyncObject = new object();
         private readonly Dictionary<Guid, Action<ReceivedMessageArgs>> m_Providers = new Dictionary<Guid, Action<ReceivedMessageArgs>>();
         private readonly Dictionary<string, TNGVIExtDataContracts.GHCardLocation> m_CardLocationConversion = new Dictionary<string, TNGVIExtDataContracts.GHCardLocation>
         {
@@ -310,8 +311,11 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         {
             TNGVIExtDataContracts.GHOptimizePositionCancelRequest request = VIExtDataContractSerializer.FromXml<TNGVIExtDataContracts.GHOptimizePositionCancelRequest>(receivedMessageArgs.VIExtensionMessage.MessageBody);
             // Polling stops first so the timer cannot send a Stabilized or Timeout state after the
-            // cancel states.
-            m_DoStabilizationPolling = false;
+            // cancel states; the lock waits for a poll in progress.
+            lock (m_PollingSyncObject)
+            {
+                m_DoStabilizationPolling = false;
+            }
 
             TNGVIExtDataContracts.GHLCOptimizationState state = new TNGVIExtDataContracts.GHLCOptimizationState
             {
@@ -462,11 +466,14 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             // The ID is stored even on failure; polling, which uses it, only starts on success.
             m_StabilizeRequestReponseId = request.RequestID;
 
-            if (string.IsNullOrEmpty(error))
+            lock (m_PollingSyncObject)
             {
-                m_DoStabilizationPolling = true;
-                m_OptimizationStateTicCounter = 0;
-                m_StabilizingOneShot = true;
+                if (string.IsNullOrEmpty(error))
+                {
+                    m_DoStabilizationPolling = true;
+                    m_OptimizationStateTicCounter = 0;
+                    m_StabilizingOneShot = true;
+                }
             }
         }
 
@@ -538,9 +545,9 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 TNGVIExtDataContracts.PropertyValue<double> doubleValue = propertyValue as TNGVIExtDataContracts.PropertyValue<double>;
                 if (doubleValue != null)
                 {
-                    // Doubles are formatted in the current culture, e.g. 1.5 may become "1,5",
+                    // Doubles are formatted in the invariant culture, e.g. 1.5 becomes "1.5",
                     // because the SetSymbolValue delegate receives text.
-                    errors = m_ViExtensionDelegates.SetSymbolValue(moduleName, symbolName, doubleValue.Value.ToString(CultureInfo.CurrentCulture), false);
+                    errors = m_ViExtensionDelegates.SetSymbolValue(moduleName, symbolName, doubleValue.Value.ToString(CultureInfo.InvariantCulture), false);
                 }
                 else
                 {
@@ -818,22 +825,24 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         private void CheckForEjectPressure()
         {
             // Pressure only becomes known after the first successful card readback conversion, so
-            // until then a pending eject request waits.
-            if (!m_AnalyticPumpPressureInBar.HasValue || m_ReadyForCardEjectRequest == null)
+            // until then a pending eject request waits. The request is read once, since a cancel
+            // on the message thread can clear it meanwhile.
+            TNGVIExtDataContracts.GHLCReadyForCardEjectRequest request = m_ReadyForCardEjectRequest;
+            if (!m_AnalyticPumpPressureInBar.HasValue || request == null)
             {
                 return;
             }
 
-            double maxPressure = m_ReadyForCardEjectRequest.MaxPressureToEjectInBar;
+            double maxPressure = request.MaxPressureToEjectInBar;
             // Eject is allowed once pump pressure is at or below the limit. A negative or NaN
             // limit means there is no pressure limit, so the next readback clears it at once.
             if (m_AnalyticPumpPressureInBar.Value <= maxPressure || maxPressure < 0d || double.IsNaN(maxPressure))
             {
                 TNGVIExtDataContracts.GHLCReadyForCardEjectResponse response = new TNGVIExtDataContracts.GHLCReadyForCardEjectResponse
                 {
-                    Location = m_ReadyForCardEjectRequest.Location,
+                    Location = request.Location,
                     IsOkToEjectCard = true,
-                    RequestID = m_ReadyForCardEjectRequest.RequestID
+                    RequestID = request.RequestID
                 };
                 // The pending request is cleared before sending, so each eject request gets at
                 // most one positive answer from this check.
@@ -935,7 +944,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             double flowRate;
             // Flow is converted to the card's flow unit and cached for activate-card responses. If
             // the conversion fails, the card field and the cached value keep their old values.
-            if (flowSymbol != null && unitConverter.TryConvert(flowSymbol.Units, FlowRateUnit, flowSymbol.Value.Value, out flowRate))
+            if (flowSymbol?.Value != null && unitConverter.TryConvert(flowSymbol.Units, FlowRateUnit, flowSymbol.Value.Value, out flowRate))
             {
                 cardData.FlowRateInMicroLPM = flowRate;
                 m_FlowRateInMicroLpm = flowRate;
@@ -943,13 +952,13 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
             double pressure;
             // Converted pressure is cached for the eject pressure check.
-            if (pressureSymbol != null && unitConverter.TryConvert(pressureSymbol.Units, PressureUnit, pressureSymbol.Value.Value, out pressure))
+            if (pressureSymbol?.Value != null && unitConverter.TryConvert(pressureSymbol.Units, PressureUnit, pressureSymbol.Value.Value, out pressure))
             {
                 cardData.TotalPressureInBar = pressure;
                 m_AnalyticPumpPressureInBar = pressure;
             }
 
-            if (percentBSymbol != null)
+            if (percentBSymbol?.Value != null)
             {
                 cardData.PercentB = percentBSymbol.Value.Value;
             }
@@ -1109,9 +1118,12 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
             // Optimization state polling runs every tick (1 s), not every second tick, so the
             // timeout count in SendPolledOptimizationState is in seconds.
-            if ((m_UpdateOptions & Updates.Gss) == Updates.Gss && m_DoStabilizationPolling)
+            lock (m_PollingSyncObject)
             {
-                SendPolledOptimizationState();
+                if ((m_UpdateOptions & Updates.Gss) == Updates.Gss && m_DoStabilizationPolling)
+                {
+                    SendPolledOptimizationState();
+                }
             }
 
             // Interlocked tick counter: the card-side work below runs on every second tick, so

@@ -661,10 +661,10 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             m_StatusQueue.Enqueue(VirInstStatus.ReadyToDownload);
 
             // m_ViExtensionAgent is null here if creating the agent failed above, in which case
-            // these calls throw out of Initialize.
-            m_ViExtensionAgent.SendCardInfoRequest();
+            // nothing is sent.
+            m_ViExtensionAgent?.SendCardInfoRequest();
 
-            m_ViExtensionAgent.SendModuleInfo();
+            m_ViExtensionAgent?.SendModuleInfo();
 
             return true;
         }
@@ -1320,7 +1320,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         {
             s_Logger.Info("Set card temperature");
             s_Logger.InfoFormat("\ttemperature degrees C = {0}", cardTemperature.TemperatureInC);
-            SetGenericSymbolValueLogResult(s_ColumnCompartmentDeviceName, s_TemperatureNominalGeneric, cardTemperature.TemperatureInC.ToString(), true);
+            SetGenericSymbolValueLogResult(s_ColumnCompartmentDeviceName, s_TemperatureNominalGeneric, cardTemperature.TemperatureInC.ToString(CultureInfo.InvariantCulture), true);
             SetGenericSymbolValueLogResult(s_ColumnCompartmentDeviceName, s_TemperatureControlGeneric, "On", true);
         }
 
@@ -1709,10 +1709,11 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
         private IEnumerable<string> SetSymbolValue(string path, string value, PropertyValueParseOption parseOption = PropertyValueParseOption.NoParse, bool ignoreWarnings = true)
         {
-            // TakeControl is required before a property change is accepted. Unlike DoCommand, this
-            // path never calls ReleaseControl.
+            // TakeControl is required before a property change is accepted. As in DoCommand,
+            // control is released once the change is requested.
             SiiInstrument.SdkInstrument.TakeControl();
             var readyCheckResults = SiiInstrument.SdkInstrument.RequestPropertyChange(path, value, parseOption, ignoreWarnings);
+            SiiInstrument.SdkInstrument.ReleaseControl();
 
             IEnumerable<string> result = Enumerable.Empty<string>();
             if (readyCheckResults.Items.Any())
@@ -1729,18 +1730,18 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             if (GetSymbolValue(path, out current))
             {
                 double val;
-                if (double.TryParse(current, out val))
+                if (double.TryParse(current, NumberStyles.Float, CultureInfo.InvariantCulture, out val))
                 {
                     // A value that cannot be parsed as a number is always overwritten. A parsed
                     // value is overwritten only when the change reaches epsilon.
                     if (Math.Abs(val - update) >= epsilon)
                     {
-                        SetSymbolValueLogResult(path, update.ToString());
+                        SetSymbolValueLogResult(path, update.ToString(CultureInfo.InvariantCulture));
                     }
                 }
                 else
                 {
-                    SetSymbolValueLogResult(path, update.ToString());
+                    SetSymbolValueLogResult(path, update.ToString(CultureInfo.InvariantCulture));
                 }
             }
         }
@@ -1830,7 +1831,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             }
 
             // GUI mode change notification
-            m_ViExtensionAgent.SendEventToCard("VI mode change: " + newMode.ToString());
+            m_ViExtensionAgent?.SendEventToCard("VI mode change: " + newMode.ToString());
 
             s_Logger.DebugFormat("VI:ChangeOperatingMode() newMode: {0}", newMode);
 
@@ -1933,7 +1934,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
             s_Logger.DebugFormat("VI:ValidateMethod  methodFileName: {0}  sequenceFileName: {1}  sequenceRow: {2}", methodFileName, sequenceFileName, sequenceRow);
 
-            m_ViExtensionAgent.SendLocationForMethodValidationRequest(methodFileName, sequenceFileName, sequenceRow);
+            m_ViExtensionAgent?.SendLocationForMethodValidationRequest(methodFileName, sequenceFileName, sequenceRow);
 
             // VI extension calls first with actual sequence aggregate creation row, otherwise an assist row - re-cache as necessary
             if (sequenceRow == 0 || sequenceRow == -1)
@@ -2094,7 +2095,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 AbortInjections();
             }
 
-            m_ViExtensionAgent.SendCurrentCardRequest();
+            m_ViExtensionAgent?.SendCurrentCardRequest();
             GetAcquistionTime(FixMethodFileNameExtension(methodFileName));
             m_PreviousSequenceFileName = sequenceFileName;
 
@@ -2159,8 +2160,14 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             }
 
             // The injection is found by its Tag, which holds the sequence row. A row that is not
-            // in the cached window leaves injection null.
+            // in the cached window cannot be prepared, so Error is queued and true is returned.
             injection = SiiInstrument.InjectionControl.Injections.FirstOrDefault(item => (int)item.Tag == sampleRow);
+            if (injection == null)
+            {
+                s_Logger.WarnFormat("\tprepare for run: row {0} is not in the injection cache", sampleRow);
+                m_StatusQueue.Enqueue(VirInstStatus.Error);
+                return true;
+            }
             s_Logger.DebugFormat("\tprepare for run injection: {0}", (int)injection.Tag);
             methodProperties = null;
             try
@@ -2184,7 +2191,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             }
 
             // For file allocation table size reduction replace standard 2D and 3D DAD data files with header only
-            if (sampleRow > -1 && !m_PdaChannels3D.Any() && !m_UvChannels.Any())
+            if (sampleRow > -1 && !string.IsNullOrEmpty(rawFileName) && !m_PdaChannels3D.Any() && !m_UvChannels.Any())
             {
                 AssignHeaderOnlyFile(methodProperties, rawFileName);
             }
@@ -2387,20 +2394,23 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 {
                     foreach (var message in errorMessages)
                     {
-                        foreach (var item in m_UvChannels.Values)
+                        lock (m_DataAccessSyncObject)
                         {
-                            // Errors are copied into the raw files only while Running, and only
-                            // through writers that have no error of their own.
-                            if (m_LastStatus == VirInstStatus.Running)
+                            foreach (var item in m_UvChannels.Values)
                             {
-                                if (item.Writer.HasError)
+                                // Errors are copied into the raw files only while Running, and only
+                                // through writers that have no error of their own.
+                                if (m_LastStatus == VirInstStatus.Running)
                                 {
-                                    s_Logger.Debug(item.Writer.ErrorMessage);
-                                }
-                                else
-                                {
-                                    item.Writer.WriteErrorLog((float)message.RetentionTime.GetValueOrDefault(), message.Message);
-                                    item.Writer.LogWriterError(s_Logger, false);
+                                    if (item.Writer.HasError)
+                                    {
+                                        s_Logger.Debug(item.Writer.ErrorMessage);
+                                    }
+                                    else
+                                    {
+                                        item.Writer.WriteErrorLog((float)message.RetentionTime.GetValueOrDefault(), message.Message);
+                                        item.Writer.LogWriterError(s_Logger, false);
+                                    }
                                 }
                             }
                         }
@@ -2581,7 +2591,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 case SiiInjectionStatus.StageChanged:
                     // set up for call back
                     m_IsPreparing = true;
-                    m_ViExtensionAgent.SendSampleOverlap(true); // restore step execute
+                    m_ViExtensionAgent?.SendSampleOverlap(true); // restore step execute
                     break;
 
                 default:
@@ -3141,8 +3151,11 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         private void DisplayXcaliburMessageBox(string message, ErrorRecordSeverity severity = ErrorRecordSeverity.Information)
         {
             // No device and a final flag of true make this entry show up as a message box in the
-            // host. It is added outside m_AuditMessageSyncObject.
-            m_AuditMessages.Add(new VIAuditMessage(string.Empty, severity, string.Empty, message, 0.0, true));
+            // host.
+            lock (m_AuditMessageSyncObject)
+            {
+                m_AuditMessages.Add(new VIAuditMessage(string.Empty, severity, string.Empty, message, 0.0, true));
+            }
             s_Logger.Info("Xcalibur Message Box: " + message);
         }
 
@@ -3452,9 +3465,9 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             // The module terminate notice is sent before the handlers are removed and the
             // instrument is disposed.
             m_ViExtensionAgent?.SendModuleInfoTerminate();
-            // The handlers are removed only if the instrument was created, because otherwise
-            // reading SiiInstrument would start creating it now.
-            if (m_InstrumentSystemInitialized)
+            // The handlers are removed only if the instrument was created and is not yet disposed,
+            // because otherwise reading SiiInstrument would start creating it now.
+            if (m_InstrumentSystemInitialized && m_SiiInstrument != null)
             {
                 SiiInstrument.SdkInstrument.QueueControl.InjectionRunStarted -= OnQueueControlOnInjectionRunStarted;
 
@@ -3728,108 +3741,111 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
         private void WriteDiagnosticStatusLog()
         {
-            // Diagnostics are written only while Running, and only when a diagnostic channel
-            // exists. That channel exists only once a GSS module has been found.
-            if (m_LastStatus == VirInstStatus.Running)
+            lock (m_DataAccessSyncObject)
             {
-                if (m_UvChannels.ContainsKey(s_CmDiagnosticChannel))
+                // Diagnostics are written only while Running, and only when a diagnostic channel
+                // exists. That channel exists only once a GSS module has been found.
+                if (m_LastStatus == VirInstStatus.Running)
                 {
-                    string value;
-                    if (GetSymbolValue("System.Retention", out value))
+                    if (m_UvChannels.ContainsKey(s_CmDiagnosticChannel))
                     {
-                        float time;
-                        if (float.TryParse(value, out time))
+                        string value;
+                        if (GetSymbolValue("System.Retention", out value))
                         {
-                            // Five slots in DiagnosticStatus order, matching
-                            // WriteDiagnosticStatusLogHeader. Values that cannot be read or
-                            // converted are written as NaN.
-                            var diagnostics = new object[5];
-
-                            INumericValue doubleVal;
-                            bool result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpChannelBpercentage", out doubleVal);
-                            double val = (result && doubleVal.Value != null) ? (double)doubleVal.Value : float.NaN;
-                            diagnostics[(int)DiagnosticStatus.PercentB] = (float)val;
-
-                            result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpNominalFlow", out doubleVal);
-                            if (result)
+                            float time;
+                            if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out time))
                             {
-                                if (doubleVal.Value != null)
+                                // Five slots in DiagnosticStatus order, matching
+                                // WriteDiagnosticStatusLogHeader. Values that cannot be read or
+                                // converted are written as NaN.
+                                var diagnostics = new object[5];
+
+                                INumericValue doubleVal;
+                                bool result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpChannelBpercentage", out doubleVal);
+                                double val = (result && doubleVal.Value != null) ? (double)doubleVal.Value : float.NaN;
+                                diagnostics[(int)DiagnosticStatus.PercentB] = (float)val;
+
+                                result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpNominalFlow", out doubleVal);
+                                if (result)
                                 {
-                                    double converted = ConvertUnit(doubleVal.CmType.Unit, Unit.MicroLPM, (double)doubleVal.Value);
-                                    diagnostics[(int)DiagnosticStatus.Flow] = (float)converted;
+                                    if (doubleVal.Value != null)
+                                    {
+                                        double converted = ConvertUnit(doubleVal.CmType.Unit, Unit.MicroLPM, (double)doubleVal.Value);
+                                        diagnostics[(int)DiagnosticStatus.Flow] = (float)converted;
+                                    }
+                                    else
+                                    {
+                                        diagnostics[(int)DiagnosticStatus.Flow] = float.NaN;
+                                    }
                                 }
                                 else
                                 {
                                     diagnostics[(int)DiagnosticStatus.Flow] = float.NaN;
                                 }
-                            }
-                            else
-                            {
-                                diagnostics[(int)DiagnosticStatus.Flow] = float.NaN;
-                            }
 
-                            result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpPressure", out doubleVal);
-                            if (result)
-                            {
-                                if (doubleVal.Value != null)
+                                result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpPressure", out doubleVal);
+                                if (result)
                                 {
-                                    double converted = ConvertUnit(doubleVal.CmType.Unit, Unit.Bar, (double)doubleVal.Value);
-                                    diagnostics[(int)DiagnosticStatus.Pressure] = (float)converted;
+                                    if (doubleVal.Value != null)
+                                    {
+                                        double converted = ConvertUnit(doubleVal.CmType.Unit, Unit.Bar, (double)doubleVal.Value);
+                                        diagnostics[(int)DiagnosticStatus.Pressure] = (float)converted;
+                                    }
+                                    else
+                                    {
+                                        diagnostics[(int)DiagnosticStatus.Pressure] = float.NaN;
+                                    }
                                 }
                                 else
                                 {
                                     diagnostics[(int)DiagnosticStatus.Pressure] = float.NaN;
                                 }
-                            }
-                            else
-                            {
-                                diagnostics[(int)DiagnosticStatus.Pressure] = float.NaN;
-                            }
 
-                            result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "temperatureAutosampler", out doubleVal);
-                            if (result)
-                            {
-                                if (doubleVal.Value != null)
+                                result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "temperatureAutosampler", out doubleVal);
+                                if (result)
                                 {
-                                    double converted = ConvertUnit(doubleVal.CmType.Unit, Unit.Cel, (double)doubleVal.Value);
-                                    diagnostics[(int)DiagnosticStatus.TemperatureAutosampler] = (float)converted;
+                                    if (doubleVal.Value != null)
+                                    {
+                                        double converted = ConvertUnit(doubleVal.CmType.Unit, Unit.Cel, (double)doubleVal.Value);
+                                        diagnostics[(int)DiagnosticStatus.TemperatureAutosampler] = (float)converted;
+                                    }
+                                    else
+                                    {
+                                        diagnostics[(int)DiagnosticStatus.TemperatureAutosampler] = float.NaN;
+                                    }
                                 }
                                 else
                                 {
                                     diagnostics[(int)DiagnosticStatus.TemperatureAutosampler] = float.NaN;
                                 }
-                            }
-                            else
-                            {
-                                diagnostics[(int)DiagnosticStatus.TemperatureAutosampler] = float.NaN;
-                            }
 
-                            result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "temperatureRoom", out doubleVal);
-                            if (result)
-                            {
-                                if (doubleVal.Value != null)
+                                result = SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "temperatureRoom", out doubleVal);
+                                if (result)
                                 {
-                                    double converted = ConvertUnit(doubleVal.CmType.Unit, Unit.Cel, (double)doubleVal.Value);
-                                    diagnostics[(int)DiagnosticStatus.AmbientTemperatureAutosampler] = (float)converted;
+                                    if (doubleVal.Value != null)
+                                    {
+                                        double converted = ConvertUnit(doubleVal.CmType.Unit, Unit.Cel, (double)doubleVal.Value);
+                                        diagnostics[(int)DiagnosticStatus.AmbientTemperatureAutosampler] = (float)converted;
+                                    }
+                                    else
+                                    {
+                                        diagnostics[(int)DiagnosticStatus.AmbientTemperatureAutosampler] = float.NaN;
+                                    }
                                 }
                                 else
                                 {
                                     diagnostics[(int)DiagnosticStatus.AmbientTemperatureAutosampler] = float.NaN;
                                 }
-                            }
-                            else
-                            {
-                                diagnostics[(int)DiagnosticStatus.AmbientTemperatureAutosampler] = float.NaN;
-                            }
 
-                            var writer = (IOtherDeviceWriter)m_UvChannels[s_CmDiagnosticChannel].Writer;
-                            writer.WriteStatusLog(time, diagnostics);
-                            writer.LogWriterError(s_Logger, false);
+                                var writer = (IOtherDeviceWriter)m_UvChannels[s_CmDiagnosticChannel].Writer;
+                                writer.WriteStatusLog(time, diagnostics);
+                                writer.LogWriterError(s_Logger, false);
+                            }
                         }
-                    }
-                    else
-                    {
-                        s_Logger.Debug("retention time read failed");
+                        else
+                        {
+                            s_Logger.Debug("retention time read failed");
+                        }
                     }
                 }
             }
