@@ -20,12 +20,12 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
     /// </summary>
     internal class VIExtensionAgent : IDisposable
     {
-        private const ExchangeType RequestExchange = (ExchangeType)0;
-        private const ExchangeType ResponseExchange = (ExchangeType)1;
-        private const ExchangeType NotificationExchange = (ExchangeType)2;
+        private const ExchangeType RequestExchange = ExchangeType.Request;
+        private const ExchangeType ResponseExchange = ExchangeType.Response;
+        private const ExchangeType NotificationExchange = ExchangeType.Notify;
 
-        private const Brimerel.Chromeleon.Sdk.Interfaces.Types.Unit FlowRateUnit = (Brimerel.Chromeleon.Sdk.Interfaces.Types.Unit)9;
-        private const Brimerel.Chromeleon.Sdk.Interfaces.Types.Unit PressureUnit = (Brimerel.Chromeleon.Sdk.Interfaces.Types.Unit)47;
+        private const Unit FlowRateUnit = Unit.MicroLiterPerMin;
+        private const Unit PressureUnit = Unit.Bar;
 
         private static readonly Guid s_SiiXcaliburViDeviceId = new Guid("F1C1BA08-2D4C-4413-B9FB-3C174A9EBAF3");
         private static readonly string s_FlowValue = "flowNominal";

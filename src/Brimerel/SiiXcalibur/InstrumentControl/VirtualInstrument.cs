@@ -990,7 +990,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                     // the final assignment also sets -1.0 unless both stages are found.
                     if (instrument == null)
                     {
-                        GatesHeadMethodInfoCache.AcquisitionTime = -1.0;
+                        GatesHeadMethodInfoCache.AcquisitionTime = s_NoAquisitionTime;
                     }
                     using (IInstrumentMethod instrumentMethod = CmSdk.GetItemFactory().ReadInstrumentMethodFrom(methodXmlReader))
                     {
