@@ -89,34 +89,34 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             logger.Debug("VIExtensionAgent ctor");
             m_Logger = logger;
             m_ViExtensionDelegates = viExtensionDelegates;
-            m_ViExtensionDevice = new VIExtensionDevice(PeerType.LcDevice, logger, new Action<ReceivedMessageArgs>(ProcessMessage));
+            m_ViExtensionDevice = new VIExtensionDevice(PeerType.LcDevice, logger, ProcessMessage);
 
-            m_Providers.Add(typeof(TNGVIExtDataContracts.LCCurrentSampleOverlapRequest).GUID, new Action<ReceivedMessageArgs>(SendSampleOverlap));
-            m_Providers.Add(typeof(BrimerelFisher.Agent.VIExtDataContract.DeviceConfigRequest).GUID, new Action<ReceivedMessageArgs>(SendDeviceConfiguration));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHInfoRequest).GUID, new Action<ReceivedMessageArgs>(SendModuleInfo));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.DeviceStatusRequest).GUID, new Action<ReceivedMessageArgs>(SendDeviceStatusRequestResponse));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GetSymbolsDefinitionRequest).GUID, new Action<ReceivedMessageArgs>(SendSymbolsDefinitionResponse));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.SetPropertyValuesRequest).GUID, new Action<ReceivedMessageArgs>(SetPropertyValues));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardInfoResponse).GUID, new Action<ReceivedMessageArgs>(SendCardInfoToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardState).GUID, new Action<ReceivedMessageArgs>(SendCardStateToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardInserted).GUID, new Action<ReceivedMessageArgs>(SendCardInsertedToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardEjected).GUID, new Action<ReceivedMessageArgs>(SendCardEjectedToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardFailure).GUID, new Action<ReceivedMessageArgs>(SendCardFailureToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardMethodsDownloaded).GUID, new Action<ReceivedMessageArgs>(SendCardMethodDownloadedToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHActivateCardRequest).GUID, new Action<ReceivedMessageArgs>(SendActivateCardResponse));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCReadyForCardEjectRequest).GUID, new Action<ReceivedMessageArgs>(SendReadyForCardEjectResponse));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCurrentCardSetTemperature).GUID, new Action<ReceivedMessageArgs>(SendCurrentCardTemperatureToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCStabilizeRequest).GUID, new Action<ReceivedMessageArgs>(SendStablizeRequestToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardPositionOptimized).GUID, new Action<ReceivedMessageArgs>(SendCardPositionOptimizedToLc));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHOptimizationStateRequest).GUID, new Action<ReceivedMessageArgs>(SendOptimizationState));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHOptimizePositionCancelRequest).GUID, new Action<ReceivedMessageArgs>(SendOptimizationCancelResponse));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCNominalFlowGradientRequest).GUID, new Action<ReceivedMessageArgs>(SendGradientCompositionResponse));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardLocationForMethodValidationResponse).GUID, new Action<ReceivedMessageArgs>(ReceiveCardLocationFromMethodValidation));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCurrentCardResponse).GUID, new Action<ReceivedMessageArgs>(ReceiveCurrentCardResponse));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHValidateMethodforEquilibrateRequest).GUID, new Action<ReceivedMessageArgs>(ValidateMethodforEquilibrateRequest));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCEquilibrateRequest).GUID, new Action<ReceivedMessageArgs>(EquilibrateRequest));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCStopEquilibrateRequest).GUID, new Action<ReceivedMessageArgs>(StopEquilibrateRequest));
-            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCCardEjectCancelRequest).GUID, new Action<ReceivedMessageArgs>(EjectCancelRequest));
+            m_Providers.Add(typeof(TNGVIExtDataContracts.LCCurrentSampleOverlapRequest).GUID, SendSampleOverlap);
+            m_Providers.Add(typeof(BrimerelFisher.Agent.VIExtDataContract.DeviceConfigRequest).GUID, SendDeviceConfiguration);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHInfoRequest).GUID, SendModuleInfo);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.DeviceStatusRequest).GUID, SendDeviceStatusRequestResponse);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GetSymbolsDefinitionRequest).GUID, SendSymbolsDefinitionResponse);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.SetPropertyValuesRequest).GUID, SetPropertyValues);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardInfoResponse).GUID, SendCardInfoToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardState).GUID, SendCardStateToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardInserted).GUID, SendCardInsertedToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardEjected).GUID, SendCardEjectedToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardFailure).GUID, SendCardFailureToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardMethodsDownloaded).GUID, SendCardMethodDownloadedToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHActivateCardRequest).GUID, SendActivateCardResponse);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCReadyForCardEjectRequest).GUID, SendReadyForCardEjectResponse);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCurrentCardSetTemperature).GUID, SendCurrentCardTemperatureToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCStabilizeRequest).GUID, SendStablizeRequestToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardPositionOptimized).GUID, SendCardPositionOptimizedToLc);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHOptimizationStateRequest).GUID, SendOptimizationState);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHOptimizePositionCancelRequest).GUID, SendOptimizationCancelResponse);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCNominalFlowGradientRequest).GUID, SendGradientCompositionResponse);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCardLocationForMethodValidationResponse).GUID, ReceiveCardLocationFromMethodValidation);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHCurrentCardResponse).GUID, ReceiveCurrentCardResponse);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHValidateMethodforEquilibrateRequest).GUID, ValidateMethodforEquilibrateRequest);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCEquilibrateRequest).GUID, EquilibrateRequest);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCStopEquilibrateRequest).GUID, StopEquilibrateRequest);
+            m_Providers.Add(typeof(TNGVIExtDataContracts.GHLCCardEjectCancelRequest).GUID, EjectCancelRequest);
 
             m_ValueUpdate.Interval = s_TimerUpdateRate;
             m_ValueUpdate.AutoReset = true;
@@ -705,7 +705,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         public void SendModuleInfo()
         {
             // Unsolicited sends use an empty request ID, since no request is being answered.
-            SendModuleInfo(new Guid?(Guid.Empty));
+            SendModuleInfo(Guid.Empty);
         }
 
         /// <summary>
@@ -739,7 +739,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
         public void SendSampleOverlap(bool isOverlap)
         {
-            SendSampleOverlap(isOverlap, new Guid?(Guid.Empty));
+            SendSampleOverlap(isOverlap, Guid.Empty);
         }
 
         private void SendSampleOverlap(bool isOverlap, Guid? requestId)
