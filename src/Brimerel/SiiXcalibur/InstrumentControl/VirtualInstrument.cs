@@ -859,12 +859,12 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 var dev = parts[0];
                 var generic = parts[1];
 
-                IStringValue intValue;
+                IStringValue stringValue;
                 // Only string and double symbols are refreshed. Symbols that can no longer be read
                 // keep their previous value.
-                if ((symbol is TNGVIExtDataContracts.Symbol<string>) && SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(dev, generic, out intValue))
+                if ((symbol is TNGVIExtDataContracts.Symbol<string>) && SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(dev, generic, out stringValue))
                 {
-                    (symbol as TNGVIExtDataContracts.Symbol<string>).Value.Value = intValue.Value;
+                    (symbol as TNGVIExtDataContracts.Symbol<string>).Value.Value = stringValue.Value;
                 }
 
                 Brimerel.Chromeleon.Sdk.Interfaces.Types.INumericValue numericValue;
@@ -1022,7 +1022,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             return GatesHeadMethodInfoCache.GradientPoints;
         }
 
-        private void AssignSeparatorColumnLimits(TNGVIExtDataContracts.GHCardInfo cardInfo, bool IsCardInserted = true)
+        private void AssignSeparatorColumnLimits(TNGVIExtDataContracts.GHCardInfo cardInfo, bool isCardInserted = true)
         {
             s_Logger.InfoFormat("AssignSeparatorColumnLimits");
             string location = cardInfo.Location.ToString().ToLowerInvariant();
@@ -1079,7 +1079,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
             // When the card is not inserted, the diameter and length are zeroed and the other
             // limits are still written.
-            if (!IsCardInserted)
+            if (!isCardInserted)
             {
                 // Ejecting is a deferred operation
                 SetGenericSymbolValueLogResult(s_SystemControllerDeviceName, location + s_ColumnDiameterSuffix, "0", true);
@@ -1377,18 +1377,18 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
         private TNGVIExtDataContracts.GHLCStabilizedResponse GetStabilizeResponse(TNGVIExtDataContracts.GHCardLocation location, bool cancelled)
         {
-            INumericValue flow;
+            INumericValue numericValue;
             double actualFlow = -1.0;
             double percentB = -1.0;
-            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpNominalFlow", out flow))
+            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpNominalFlow", out numericValue))
             {
                 // Example device name: Neo.PumpModule.Pump.Flow
-                actualFlow = flow.Value ?? 0;
+                actualFlow = numericValue.Value ?? 0;
             }
 
-            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpChannelBpercentage", out flow))
+            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_RootName, "analyticalPumpChannelBpercentage", out numericValue))
             {
-                percentB = flow.Value ?? 0;
+                percentB = numericValue.Value ?? 0;
             }
 
             return new TNGVIExtDataContracts.GHLCStabilizedResponse()
@@ -1410,12 +1410,12 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 Location = location, 
                 State = TNGVIExtDataContracts.OptimizationState.Error
             };
-            INumericValue flow;
-            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_SystemControllerDeviceName, "stabilizationResponse", out flow))
+            INumericValue numericValue;
+            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_SystemControllerDeviceName, "stabilizationResponse", out numericValue))
             {
                 // A stabilization response outside 0..3 throws KeyNotFoundException. A missing
                 // symbol reports Error.
-                result.State = m_OptimizationTranslation[(int)(flow.Value ?? 0)];
+                result.State = m_OptimizationTranslation[(int)(numericValue.Value ?? 0)];
             }
 
             return result;
@@ -1500,21 +1500,21 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
         private TNGVIExtDataContracts.GHLCType GetLcType()
         {
-            IStringValue intValue;
+            IStringValue stringValue;
             // A column compartment module gives Other straight away. Otherwise one pump gives
             // Basic and two give Tandem.
-            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_ColumnCompartmentDeviceName, s_ModuleType, out intValue))
+            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue(s_ColumnCompartmentDeviceName, s_ModuleType, out stringValue))
             {
-                s_Logger.Debug("TCC found: " + intValue);
+                s_Logger.Debug("TCC found: " + stringValue);
                 return TNGVIExtDataContracts.GHLCType.Other;
             }
 
             int count = 0;
-            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue("PumpModule", s_ModuleType, out intValue))
+            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue("PumpModule", s_ModuleType, out stringValue))
             {
                 count++;
             }
-            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue("Pump2Module", s_ModuleType, out intValue))
+            if (SiiInstrument.SdkInstrument.TryGetGenericSymbolValue("Pump2Module", s_ModuleType, out stringValue))
             {
                 count++;
             }
@@ -1542,11 +1542,11 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             {
                 if (stopStep.ValueAsDouble != null)
                 {
-                    var rowText = new TNGVIExtDataContracts.FlowGradient() { Time = ((ITimeStep)stopStep.Parent).Time.Minutes, PercentB = (double)stopStep.ValueAsDouble, Curve = (ushort)MivotorCurveInterpolation.DefaultCurve };
+                    var initialCondition = new TNGVIExtDataContracts.FlowGradient() { Time = ((ITimeStep)stopStep.Parent).Time.Minutes, PercentB = (double)stopStep.ValueAsDouble, Curve = (ushort)MivotorCurveInterpolation.DefaultCurve };
 
-                    s_Logger.InfoFormat("gradient initial condition- Minutes: {0}  %B: {1}  curve: {2}", rowText.Time, rowText.PercentB, rowText.Curve);
+                    s_Logger.InfoFormat("gradient initial condition- Minutes: {0}  %B: {1}  curve: {2}", initialCondition.Time, initialCondition.PercentB, initialCondition.Curve);
 
-                    GatesHeadMethodInfoCache.GradientPoints.Add(rowText);
+                    GatesHeadMethodInfoCache.GradientPoints.Add(initialCondition);
                 }
             }
 
@@ -1949,11 +1949,11 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 Dictionary<string, int> rows = new Dictionary<string, int>();
                 if (sequenceRow == 0)
                 {
-                    ISequenceFileAccess sequence2 = SequenceFileReaderFactory.ReadFile(sequenceFileName);
-                    int count = sequence2.Samples.Count;
+                    ISequenceFileAccess sequence = SequenceFileReaderFactory.ReadFile(sequenceFileName);
+                    int count = sequence.Samples.Count;
                     for (int i = 0; i < count; i++)
                     {
-                        string fileName = FixMethodFileNameExtension(sequence2.Samples[i].InstrumentMethodFile);
+                        string fileName = FixMethodFileNameExtension(sequence.Samples[i].InstrumentMethodFile);
                         // Each distinct method file is checked once, under the first row that uses
                         // it. Later rows that share the method find no cached text of their own.
                         if (!rows.ContainsKey(fileName))
@@ -1982,7 +1982,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                                 // At most s_MaxMethodValidErrorLines (10) messages are examined.
                                 // An error that comes after the tenth message is not reported.
                                 var fixedResults = (messages.Items.Count() > s_MaxMethodValidErrorLines)?messages.Items.Take(s_MaxMethodValidErrorLines):messages.Items;
-                                if (fixedResults.Any(item1 => item1.Level == AuditLevel.Error))
+                                if (fixedResults.Any(resultItem => resultItem.Level == AuditLevel.Error))
                                 {
                                     builder.AppendLine(Brimerel.SiiXcalibur.InstrumentControl.Properties.Resources.MethodValidationFailHeader);
                                 }
@@ -2276,9 +2276,9 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 {
                     SiiInstrument.InjectionControl.ContinueWithInjectStage();
                 }
-                catch (Exception e_)
+                catch (Exception e)
                 {
-                    s_Logger.Warn("\t", e_);
+                    s_Logger.Warn("\t", e);
                     throw;
                 }
             }
@@ -2416,17 +2416,17 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                         }
                         s_Logger.Warn(message.Message);
 
-                        ErrorRecordSeverity vIAuditMessage = ErrorRecordSeverity.Information;
+                        ErrorRecordSeverity severity = ErrorRecordSeverity.Information;
                         switch (message.Level)
                         {
                             case AuditLevel.Fatal:
-                                vIAuditMessage = ErrorRecordSeverity.High;
+                                severity = ErrorRecordSeverity.High;
                                 break;
                             case AuditLevel.Error:
-                                vIAuditMessage = ErrorRecordSeverity.Medium;
+                                severity = ErrorRecordSeverity.Medium;
                                 break;
                             case AuditLevel.Warning:
-                                vIAuditMessage = ErrorRecordSeverity.Low;
+                                severity = ErrorRecordSeverity.Low;
                                 break;
                             default:
                                 break;
@@ -2443,7 +2443,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                         // parts are added in reverse order.
                         foreach (var linePart in SplitByLength(retain, VIAuditMessage.ErrorRecordMessageLength).Reverse())
                         {
-                            m_AuditMessages.Add(new VIAuditMessage(m_SiiConfig.InstrumentSystemUri + "." + message.Device, vIAuditMessage, message.Id, linePart, message.RetentionTime, false));
+                            m_AuditMessages.Add(new VIAuditMessage(m_SiiConfig.InstrumentSystemUri + "." + message.Device, severity, message.Id, linePart, message.RetentionTime, false));
                         }
 
                         if (string.IsNullOrEmpty(m_InterruptReasonText) && message.Level > AuditLevel.Warning)
@@ -3934,7 +3934,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                                 if (signals.Keys.Contains(channelName))
                                 {
                                     var signal = signals[channelName];
-                                    var digital = m_UvChannels[channelName].ChannelType == SiiChannelType.Analog;
+                                    var analog = m_UvChannels[channelName].ChannelType == SiiChannelType.Analog;
                                     var writer = m_UvChannels[channelName].Writer;
 
                                     // An aborted package carries no data points. Its error text
@@ -3943,15 +3943,14 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                                     {
                                         foreach (var dataPoint in signal.DataPoints)
                                         {
-                                            // Despite its name, digital is true for Analog
-                                            // channels: those go through the analog writer with a
+                                            // Analog channels go through the analog writer with a
                                             // one-value scan. Every other channel type is written
                                             // as a UV scan.
-                                            if (digital)
+                                            if (analog)
                                             {
-                                                var digitalVal = new[] { dataPoint.Y };
+                                                var analogVal = new[] { dataPoint.Y };
                                                 var scan = new AnalogScanIndex { TIC = dataPoint.Y, StartTime = dataPoint.X, NumberOfChannels = 1 };
-                                                ((IAnalogDeviceWriter)writer).WriteInstData(digitalVal, scan);
+                                                ((IAnalogDeviceWriter)writer).WriteInstData(analogVal, scan);
                                                 writer.LogWriterError(s_Logger, false);
                                             }
                                             else
@@ -3960,9 +3959,9 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                                                 // the retention time. The scan index also carries
                                                 // the time as StartTime and marks the data as
                                                 // non-uniform in time.
-                                                double[] analogVal = new double[] { dataPoint.Y, dataPoint.X };
+                                                double[] uvVal = new double[] { dataPoint.Y, dataPoint.X };
                                                 var scan = new BrimerelFisher.CommonCore.Data.Business.UvScanIndex { TIC = dataPoint.Y, StartTime = dataPoint.X, NumberOfChannels = 1, Frequency = 0, IsUniformTime = false };
-                                                ((IUvDeviceWriter)writer).WriteInstData(analogVal, scan);
+                                                ((IUvDeviceWriter)writer).WriteInstData(uvVal, scan);
                                                 writer.LogWriterError(s_Logger, false);
                                             }
                                         }
@@ -4026,10 +4025,10 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                                 if (spectra.Keys.Contains(channelName))
                                 {
                                     var writer = m_PdaChannels3D[channelName].Writer;
-                                    var spectra2 = spectra[channelName];
-                                    var state = true;
+                                    var channelSpectra = spectra[channelName];
+                                    var allDisposed = true;
 
-                                    foreach (ISiiSignal3DDataPackage dataPackage in spectra2)
+                                    foreach (ISiiSignal3DDataPackage dataPackage in channelSpectra)
                                     {
                                         if (dataPackage.State != SiiSignalState.Aborted) // write errors
                                         {
@@ -4073,13 +4072,13 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                                         // A channel counts as Disposed only when every package in
                                         // this delivery is Disposed. Otherwise it stays Running,
                                         // and WaitForDataFinish keeps waiting for it.
-                                        state &= (dataPackage.State == SiiSignalState.Disposed);
+                                        allDisposed &= (dataPackage.State == SiiSignalState.Disposed);
                                         if (dataPackage.State == SiiSignalState.Disposed)
                                         {
                                             s_Logger.DebugFormat("Channel {0} {1}", channelName, dataPackage.State);
                                         }
                                     }
-                                    m_PdaChannels3D[channelName].State = (state) ? SiiSignalState.Disposed : SiiSignalState.Running;
+                                    m_PdaChannels3D[channelName].State = (allDisposed) ? SiiSignalState.Disposed : SiiSignalState.Running;
                                 }
                             }
                         }
@@ -4190,10 +4189,10 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             ISymbol symbol = FindChannelRootDevice(SiiInstrument.SdkInstrument.RootSymbol.Children, channelName);
             if (symbol != null)
             {
-                var key = symbol.FindChild("ModelNo") as IStringProperty;
-                if (key != null)
+                var model = symbol.FindChild("ModelNo") as IStringProperty;
+                if (model != null)
                 {
-                    modelNumber = key.OnlineValue;
+                    modelNumber = model.OnlineValue;
                 }
                 var prop = symbol.FindChild("SerialNo") as IStringProperty;
                 if (prop != null)
