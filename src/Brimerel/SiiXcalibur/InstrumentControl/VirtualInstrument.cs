@@ -942,7 +942,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                             info.LCType = GetLcType();
                             // The module is flagged as a GH module only when no column compartment
                             // is present and the pump count gives no Basic or Tandem type.
-                            info.IsGHModule = (info.LCType == TNGVIExtDataContracts.GHLCType.Other) ? true : false;
+                            info.IsGHModule = info.LCType == TNGVIExtDataContracts.GHLCType.Other;
                             info.FamilyName = moduleAttributes.FriendlyName;
                             info.DriverVersion = m_SiiXcalVersion;
                             info.ModelName = driver;
@@ -2991,8 +2991,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                     string pwd = m_SiiConfig.Password;
                     for (int i = 0; i < pwd.Length; i++)
                     {
-                        var c = pwd[i];
-                        password.AppendChar(c);
+                        password.AppendChar(pwd[i]);
                     }
 
                     manager.SetLogonCredentials(m_SiiConfig.UserName, password);
@@ -4228,8 +4227,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
 
             }
 
-            var config = new ChannelConfiguration(modelNumber, serialNumber, driverId);
-            return config;
+            return new ChannelConfiguration(modelNumber, serialNumber, driverId);
         }
 
         private ISymbol FindChannelRootDevice(IEnumerable<ISymbol> symbols, string channelName)
