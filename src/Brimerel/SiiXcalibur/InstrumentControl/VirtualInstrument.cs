@@ -298,20 +298,20 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         // System instrument is the Chromeleon instrument being controlled
         private Lazy<ISiiInstrument> m_SiiInstrument;
 
-        private readonly string s_ModuleType = "moduleType";
-        private readonly string s_SerialNumber = "serialNumber";
-        private readonly string s_DriverId = "driverID";
+        private static readonly string s_ModuleType = "moduleType";
+        private static readonly string s_SerialNumber = "serialNumber";
+        private static readonly string s_DriverId = "driverID";
 
-        private readonly string s_CmAuditTrailStatusChannel = "CmAuditTrail";
-        private readonly string s_CmDiagnosticChannel = "CmDiagnostic";
+        private static readonly string s_CmAuditTrailStatusChannel = "CmAuditTrail";
+        private static readonly string s_CmDiagnosticChannel = "CmDiagnostic";
         private readonly int m_MilliAUtoAU = 1000;
         private readonly int m_MicroAUtoAU = 1000000;
-        private readonly int s_MaxMethodValidErrorLines = 10;
-        private readonly int s_MaxPreflightErrorLines = 500;
+        private static readonly int s_MaxMethodValidErrorLines = 10;
+        private static readonly int s_MaxPreflightErrorLines = 500;
         private int m_InjectionQueueSize = 200;
-        private readonly int s_WaitForLatentData = 4000; // 4 seconds
-        private readonly int s_MaxAuditMessageLength = 600;
-        private readonly string s_System = "System"; // brittle
+        private static readonly int s_WaitForLatentData = 4000; // 4 seconds
+        private static readonly int s_MaxAuditMessageLength = 600;
+        private static readonly string s_System = "System"; // brittle
 
         #endregion Start up errors
 
