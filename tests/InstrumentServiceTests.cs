@@ -15,7 +15,7 @@ using Resources = Brimerel.SiiXcalibur.InstrumentControl.Properties.Resources;
 namespace Brimerel.SiiXcalibur.InstrumentControl.Tests
 {
     /// <summary>
-    /// The driver's jobs that rest on the instrument service host's SDK and SII, driven as the data
+    /// The driver's operations that rest on the instrument service host's SDK and SII, driven as the data
     /// system host drives them. Their effect on the instrument is read through a second SII
     /// connection, as another client of the instrument service host would see it.
     /// </summary>

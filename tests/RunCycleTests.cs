@@ -21,7 +21,7 @@ using Xunit;
 namespace Brimerel.SiiXcalibur.InstrumentControl.Tests
 {
     /// <summary>
-    /// The host's jobs through VirtualInstrument (validate, prepare, run, stop, end of sequence and
+    /// The host's calls through VirtualInstrument (validate, prepare, run, stop, end of sequence and
     /// dispose), then the rules they rest on.
     /// </summary>
     public class RunCycleTests
