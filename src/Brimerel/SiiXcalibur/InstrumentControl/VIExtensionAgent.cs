@@ -57,7 +57,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
         private double? m_AnalyticPumpPressureInBar;
         private bool m_DoStabilizationPolling;
         private bool m_StabilizingOneShot;
-        private Guid? m_SendLocationForMethodValidationRequest;
+        private Guid? m_LocationForMethodValidationRequestId;
         private Guid? m_CurrentCardRequestId;
         private Guid? m_StabilizeRequestReponseId;
         private TNGVIExtDataContracts.GHLCReadyForCardEjectRequest m_ReadyForCardEjectRequest;
@@ -264,7 +264,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
             TNGVIExtDataContracts.GHCardLocationForMethodValidationResponse response = VIExtDataContractSerializer.FromXml<TNGVIExtDataContracts.GHCardLocationForMethodValidationResponse>(receivedMessageArgs.VIExtensionMessage.MessageBody);
 
             // Only the response to the latest method validation location request is logged.
-            if (response.RequestID.HasValue && response.RequestID == m_SendLocationForMethodValidationRequest)
+            if (response.RequestID.HasValue && response.RequestID == m_LocationForMethodValidationRequestId)
             {
                 m_Logger.Info("\trequest ID: " + response.RequestID.ToString());
                 m_Logger.Info("\tis tandem: " + response.IsTandem.ToString());
@@ -798,7 +798,7 @@ namespace Brimerel.SiiXcalibur.InstrumentControl
                 SequenceRowID = sequenceRowID,
                 RequestID = Guid.NewGuid()
             };
-            m_SendLocationForMethodValidationRequest = request.RequestID;
+            m_LocationForMethodValidationRequestId = request.RequestID;
             Send(request, RequestExchange);
         }
 
